@@ -9,9 +9,9 @@ using System.Security.Cryptography.X509Certificates;
 using System.Reflection;
 using System.Threading;
 
-using CraftyCompress.Common;
-using CraftyCompress.Reader.Zip;
-using CraftyCompress.Reader;
+using SharpCompress.Common;
+using SharpCompress.Readers.Zip;
+using SharpCompress.Readers;
 
 using Valleto.Net;
 using Launchie.Exceptions;
@@ -373,6 +373,25 @@ namespace Launchie {
         /// <returns></returns>
         private bool IsUnix() {
             return Environment.OSVersion.Platform == PlatformID.Unix;
+        }
+
+        /// <summary>
+        /// Acusa se o jogo foi executado no MacOSX (o Mono informa a plataforma como Unix,
+        /// então o nome do sistema vem do uname).
+        /// </summary>
+        /// <returns>Se estiver sendo rodado no MacOSX, retorna true.</returns>
+        private bool IsMac() {
+            if (!IsUnix()) { return false; }
+
+            IntPtr buf = Marshal.AllocHGlobal(8192);
+
+            try {
+                return uname(buf) == 0 && Marshal.PtrToStringAnsi(buf) == "Darwin";
+            } catch (Exception) {
+                return false;
+            } finally {
+                Marshal.FreeHGlobal(buf);
+            }
         }
 
         /// <summary>
@@ -740,6 +759,8 @@ namespace Launchie {
                 } catch (WebException e) {
                     HttpWebResponse response = (HttpWebResponse)e.Response;
 
+                    if (response == null) { throw; }
+
                     if ((int)response.StatusCode == 404) {
                         String res = "";
 
@@ -857,6 +878,8 @@ namespace Launchie {
                     }
                 } catch (WebException e) {
                     HttpWebResponse response = (HttpWebResponse)e.Response;
+
+                    if (response == null) { throw; }
 
                     if ((int)response.StatusCode == 404) {
                         String res = "";
@@ -1143,7 +1166,7 @@ namespace Launchie {
                         if (size > 0) {
                             bytes += blockSize;
                             m_progress = Convert.ToDouble((bytes * 100));
-                            m_progress = m_progress / size;
+                            m_progress = m_progress / (size * 1024);
                             if (handler_onProgress != null) {
                                 handler_onProgress(m_progress);
                             }
@@ -1253,7 +1276,7 @@ namespace Launchie {
                         if (size > 0) {
                             bytes += blockSize;
                             m_progress = Convert.ToDouble((bytes * 100));
-                            m_progress = m_progress / size;
+                            m_progress = m_progress / (size * 1024);
 
                             if (onProgress != null) {
                                 onProgress(new CraftyResult(1));
@@ -1317,6 +1340,40 @@ namespace Launchie {
             this.DownloadSizeAsync();
 
             return this.size; // KB
+        }
+
+        private void DownloadSizeAsync() {
+            try {
+                String packageLocation = this.is_config_based_update ? config_url : url + "/" + m_current_version + "_" + available + "/patch.zip";
+
+                this.backup_connector();
+
+                if (connector_state == 1) {
+                    Request connector = new Request(packageLocation, "HEAD");
+
+                    String[] connector_headers = this.headers.AllKeys;
+
+                    foreach (String header in connector_headers) {
+                        connector.SetRequestHeader(header, ((String)this.headers[header]).ToString());
+                    }
+
+                    connector.Timeout = m_timeout;
+                    connector.FetchResponse();
+                    this.size = Convert.ToInt64(connector.GetResponseHeader("Content-Length")) / 1024d;
+                    connector.Dispose();
+                } else {
+                    var create = WebRequest.Create(new Uri(packageLocation));
+
+                    create.Method = "HEAD";
+                    create.Headers = headers;
+                    create.Timeout = m_timeout;
+
+                    using (WebResponse response = create.GetResponse()) {
+                        this.size = response.ContentLength / 1024d;
+                    }
+                }
+            } catch (ThreadAbortException) {
+            } catch (Exception e) { this.debug(e); }
         }
 
         /// <summary>
@@ -1401,65 +1458,7 @@ namespace Launchie {
             extracted = true;
 
             try {
-                int total = 0;
-                int progress = 0;
-
-                DirectoryInfo tempdirectory = new DirectoryInfo(this.temp_directory() + tempDirectory);
-
-                DirectoryInfo[] tempdirectories = tempdirectory.GetDirectories();
-
-                DirectoryInfo downloaddir = null;
-                DirectoryInfo[] dirs = tempdirectories;
-                foreach (DirectoryInfo dir in dirs) {
-                    if (new FileInfo(dir.FullName + directorySeparator + "patch.zip").Exists && dir.GetFiles("*", SearchOption.AllDirectories).LongLength == 1) {
-                        downloaddir = dir;
-                        break;
-                    }
-                }
-
-                using (Stream zip = File.OpenRead(downloaddir.FullName + directorySeparator + "patch.zip")) {
-                    using (ZipReader reader = ZipReader.Open(zip)) {
-                        while (reader.MoveToNextEntry()) {
-                            if (!reader.Entry.IsDirectory) {
-                                total += 1;
-                            }
-                        }
-                    }
-                    zip.Position = 0;
-                    using (ZipReader reader = ZipReader.Open(zip)) {
-                        while (reader.MoveToNextEntry()) {
-                            String relativePath = reader.Entry.FilePath;
-
-                            if (!reader.Entry.IsDirectory) {
-                                FileInfo destFile = new FileInfo(downloaddir.FullName + directorySeparator + relativePath.Replace(directorySeparator == "/" ? "\\" : "/", directorySeparator != "/" ? "\\" : "/"));
-
-                                System.IO.Directory.CreateDirectory(destFile.Directory.FullName);
-
-                                reader.WriteEntryToFile(destFile.FullName);
-
-                                progress += 1;
-
-                                m_progress = (progress * 100d) / total;
-
-                                if (handler_onProgress != null) {
-                                    handler_onProgress(m_progress);
-                                }
-                            } else {
-                                System.IO.Directory.CreateDirectory(downloaddir.FullName + directorySeparator + relativePath.Replace(directorySeparator == "/" ? "\\" : "/", directorySeparator != "/" ? "\\" : "/"));
-                            }
-                        }
-                    }
-                }
-
-                (new FileInfo(downloaddir.FullName + directorySeparator + "patch.zip")).Delete();
-
-                m_progress = 100;
-
-                if (handler_onProgress != null) {
-                    handler_onProgress(m_progress);
-                }
-
-                m_progress = 0;
+                this.ExtractPatch(this.handler_onProgress);
 
                 if (this.handler_onDone != null) {
                     OnDone copyFinished = this.handler_onDone;
@@ -1469,6 +1468,96 @@ namespace Launchie {
                 }
             } catch (ThreadAbortException) {
             } catch (Exception e) { this.debug(e); }
+        }
+
+        private void ExtractAsync(object args) {
+            CraftyDelegate onDone = (CraftyDelegate)((object[])args)[0];
+            CraftyDelegate onProgress = (CraftyDelegate)((object[])args)[1];
+
+            if (!this.downloaded || extracted) { return; }
+
+            extracted = true;
+
+            try {
+                this.ExtractPatch(onProgress == null ? null : new OnProgress(progress => onProgress(new CraftyResult(1))));
+
+                if (onDone != null) {
+                    onDone(new CraftyResult(1));
+                }
+            } catch (ThreadAbortException) {
+            } catch (Exception e) {
+                this.debug(e);
+
+                if (onDone != null) {
+                    onDone(new CraftyResult(-1));
+                }
+            }
+        }
+
+        /// <summary>
+        /// Descompacta o patch.zip baixado na sua pasta e apaga o zip.
+        /// </summary>
+        /// <param name="onProgress">Recebe o progresso da descompactação (opcional).</param>
+        private void ExtractPatch(OnProgress onProgress) {
+            int total = 0;
+            int progress = 0;
+
+            DirectoryInfo tempdirectory = new DirectoryInfo(this.temp_directory() + tempDirectory);
+
+            DirectoryInfo[] tempdirectories = tempdirectory.GetDirectories();
+
+            DirectoryInfo downloaddir = null;
+            DirectoryInfo[] dirs = tempdirectories;
+            foreach (DirectoryInfo dir in dirs) {
+                if (new FileInfo(dir.FullName + directorySeparator + "patch.zip").Exists && dir.GetFiles("*", SearchOption.AllDirectories).LongLength == 1) {
+                    downloaddir = dir;
+                    break;
+                }
+            }
+
+            using (Stream zip = File.OpenRead(downloaddir.FullName + directorySeparator + "patch.zip")) {
+                using (ZipReader reader = ZipReader.Open(zip)) {
+                    while (reader.MoveToNextEntry()) {
+                        if (!reader.Entry.IsDirectory) {
+                            total += 1;
+                        }
+                    }
+                }
+                zip.Position = 0;
+                using (ZipReader reader = ZipReader.Open(zip)) {
+                    while (reader.MoveToNextEntry()) {
+                        String relativePath = reader.Entry.Key;
+
+                        if (!reader.Entry.IsDirectory) {
+                            FileInfo destFile = new FileInfo(downloaddir.FullName + directorySeparator + relativePath.Replace(directorySeparator == "/" ? "\\" : "/", directorySeparator != "/" ? "\\" : "/"));
+
+                            System.IO.Directory.CreateDirectory(destFile.Directory.FullName);
+
+                            reader.WriteEntryToFile(destFile.FullName);
+
+                            progress += 1;
+
+                            m_progress = (progress * 100d) / total;
+
+                            if (onProgress != null) {
+                                onProgress(m_progress);
+                            }
+                        } else {
+                            System.IO.Directory.CreateDirectory(downloaddir.FullName + directorySeparator + relativePath.Replace(directorySeparator == "/" ? "\\" : "/", directorySeparator != "/" ? "\\" : "/"));
+                        }
+                    }
+                }
+            }
+
+            (new FileInfo(downloaddir.FullName + directorySeparator + "patch.zip")).Delete();
+
+            m_progress = 100;
+
+            if (onProgress != null) {
+                onProgress(m_progress);
+            }
+
+            m_progress = 0;
         }
 
         /// <summary>
@@ -1517,7 +1606,7 @@ namespace Launchie {
                         Stream updater_stream = Assembly.GetExecutingAssembly().GetManifestResourceStream("updater_mac");
 
                         ZipReader reader = ZipReader.Open(updater_stream);
-                        reader.WriteAllToDirectory(temp_directory(), ExtractOptions.ExtractFullPath);
+                        reader.WriteAllToDirectory(temp_directory(), new ExtractionOptions() { ExtractFullPath = true });
                         reader.Dispose();
 
                         // close updater library
@@ -1534,7 +1623,7 @@ namespace Launchie {
                         start.FileName = temp_directory() + "updater.app/Contents/MacOS/updater";
                         Process.Start(start);
                     } else {
-                        string targument = String.Format("-jar updater.jar {0} {1} {2} {3}", args);
+                        string targument = String.Format("-jar updater.jar {0} {1} {2} {3}", args) + " \"" + game_name + "\"";
                         FileStream fs = File.Create("updater.jar");
 
                         FileInfo fileInfo = new FileInfo("updater.jar");
