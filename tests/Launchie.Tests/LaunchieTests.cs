@@ -13,7 +13,7 @@ namespace LaunchieTests {
     /// </summary>
     public class LaunchieTests : IDisposable {
         private readonly TestServer server = new TestServer();
-        private readonly byte[] patch = TestServer.Patch();
+        private readonly byte[] patch = TestServer.Patch(40 * 1024);
 
         public LaunchieTests() {
             this.server.Files["/versions.txt"] = Encoding.ASCII.GetBytes("0.9 1.0\n1.0 1.1\n");
@@ -149,6 +149,29 @@ namespace LaunchieTests {
             Assert.Equal(-1, launchie.Check());
             Assert.IsType<System.Net.WebException>(Assert.Single(errors));
             Assert.Contains(errors[0].GetType().Name, File.ReadAllText(temp + "crafty_error.txt"));
+        }
+
+        [Fact]
+        public void FinishWritesAndStartsTheUpdater() {
+            this.server.Files["/1.0_1.1/patch.zip"] = TestServer.Patch(0);
+            Updater launchie = this.Open("test_finish");
+            launchie.Check();
+            launchie.Download();
+            launchie.Extract();
+
+            bool done = false;
+            List<Exception> errors = new List<Exception>();
+            launchie.setOnError(e => errors.Add(e));
+            launchie.setOnDone(() => done = true);
+            launchie.Finish();
+
+            Assert.True(done);
+            Assert.Empty(errors);
+            Assert.True(new FileInfo("updater.jar").Length > 0);
+            // The updater runs, waiting for this process to end, with the game's name among its arguments.
+            Assert.Contains(Directory.GetDirectories("/proc"), d => File.Exists(d + "/cmdline")
+                && File.ReadAllText(d + "/cmdline").Contains("updater.jar\0CraftY\0")
+                && File.ReadAllText(d + "/cmdline").EndsWith("\0" + Environment.ProcessId + "\01\0test_finish\0"));
         }
     }
 }

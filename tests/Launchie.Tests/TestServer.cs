@@ -63,16 +63,16 @@ namespace LaunchieTests {
         public void Dispose() { this.listener.Close(); }
 
         /// <summary>
-        /// A patch holding a.txt, an empty folder, dir/b.txt and 40 KB of random bytes, so that
-        /// the download takes several blocks.
+        /// A patch holding a.txt, an empty folder, dir/b.txt and that many random bytes (40 KB
+        /// make the download take several blocks).
         /// </summary>
-        public static byte[] Patch() {
+        public static byte[] Patch(int noiseBytes) {
             MemoryStream memory = new MemoryStream();
             using (ZipArchive zip = new ZipArchive(memory, ZipArchiveMode.Create, true)) {
                 Write(zip, "a.txt", new byte[] { 65 });
                 zip.CreateEntry("empty/");
                 Write(zip, "dir/b.txt", new byte[] { 66 });
-                byte[] noise = new byte[40 * 1024];
+                byte[] noise = new byte[noiseBytes];
                 new Random(7).NextBytes(noise);
                 Write(zip, "noise.bin", noise);
             }
