@@ -18,7 +18,8 @@ namespace Launchie
 		{
 			try {
 				// The hand-written parser returns a Dictionary for an object, an ArrayList for an
-				// array and a string for a quoted value; numbers and booleans are not recognised.
+				// array and a string for a quoted value; numbers, booleans and any other character
+				// are not recognised and end in the error below.
 				_data = (Dictionary<string, object>)parse(config);
 			} catch {
 				throw new Exception("Error while parsing config.json");
@@ -212,6 +213,8 @@ namespace Launchie
 					return ']';
 				} else if (str[index] == ',') {
 					return ',';
+				} else {
+					throw new Exception("Error while parsing config.json");
 				}
 			}
 

@@ -173,5 +173,18 @@ namespace LaunchieTests {
                 && File.ReadAllText(d + "/cmdline").Contains("updater.jar\0CraftY\0")
                 && File.ReadAllText(d + "/cmdline").EndsWith("\0" + Environment.ProcessId + "\01\0test_finish\0"));
         }
+
+        [Fact]
+        public void RequestConnectorGivesTheSameResults() {
+            // WebRequest sends "Connection: Keep-Alive"; Valleto's Request sends only Host and the added headers.
+            foreach (bool viaRequest in new[] { false, true }) {
+                int before = this.server.Requests.Count;
+                Updater launchie = this.Open("test_request", "1.0", viaRequest ? "unsupported://127.0.0.1/" : this.server.Url + "/");
+                Assert.Equal(1, launchie.Check());
+                Assert.Equal("1.1", launchie.getAvailableVersion());
+                Assert.Equal("Novidades da 1.1", launchie.DownloadReleaseNotes());
+                Assert.All(this.server.Requests.Skip(before), r => Assert.Equal(viaRequest, r.Value["Connection"] == null));
+            }
+        }
     }
 }

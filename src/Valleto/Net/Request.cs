@@ -45,7 +45,7 @@ namespace Valleto.Net
             if (ip != null) {
                 http_socket.Connect(ip, uri.Port);
 
-                var network_stream = new NetworkStream(http_socket);
+                var network_stream = new NetworkStream(http_socket, true);
                 if (uri.Scheme == Uri.UriSchemeHttps) {
                     var ssl_stream = new SslStream(
                         network_stream,
@@ -82,10 +82,12 @@ namespace Valleto.Net
             var response_header_bytes = new List<byte>();
 
             // Reads one byte at a time until CRLF CRLF so the body stays unread in _stream for
-            // GetResponseStream. ReadByte returns -1 at end of stream, which becomes 255 here, so
-            // a closed connection loops forever.
+            // GetResponseStream. A connection that closes before that ends in an IOException.
             while (true) {
-                response_header_bytes.Add((byte)_stream.ReadByte());
+                var next_byte = _stream.ReadByte();
+                if (next_byte == -1)
+                    throw new IOException("Connection closed before the end of the response headers");
+                response_header_bytes.Add((byte)next_byte);
                 var header_byte_count = response_header_bytes.Count;
 
                 if (header_byte_count > 3 &&
@@ -189,7 +191,7 @@ namespace Valleto.Net
 
         public void Dispose()
         {
-            // Closing the stream also ends the underlying socket connection.
+            // The stream owns the socket, so closing it also ends the connection.
             _stream.Close();
             _stream = null;
             _request_headers = _response_headers = null;
