@@ -32,11 +32,11 @@ namespace LaunchieTests {
         }
 
         [Fact]
-        public void MalformedConfigGivesTheParseError() {
+        public async Task MalformedConfigGivesTheParseError() {
             foreach (string config in new[] { "{ 'patches' [ ] }", "{ 'patches': [ ], 'size': 10 }" }) {
                 Task<Exception> parse = Task.Run(() => Record.Exception(() => new ConfigReader(config.Replace('\'', '"'), "http://repo")));
-                Assert.True(parse.Wait(5000), "parser hangs on " + config);
-                Assert.Equal("Error while parsing config.json", parse.Result.Message);
+                Assert.Same(parse, await Task.WhenAny(parse, Task.Delay(5000)));
+                Assert.Equal("Error while parsing config.json", (await parse).Message);
             }
         }
     }

@@ -183,6 +183,7 @@ namespace LaunchieTests {
                 Assert.Equal(1, launchie.Check());
                 Assert.Equal("1.1", launchie.getAvailableVersion());
                 Assert.Equal("Novidades da 1.1", launchie.DownloadReleaseNotes());
+                Assert.Equal(this.patch.Length / 1024d, launchie.DownloadSize());
                 Assert.All(this.server.Requests.Skip(before), r => Assert.Equal(viaRequest, r.Value["Connection"] == null));
             }
         }

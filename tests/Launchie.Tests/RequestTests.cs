@@ -35,7 +35,7 @@ namespace LaunchieTests {
         }
 
         [Fact]
-        public void SendsHeadersReadsResponseHeadersAndClosesTheConnection() {
+        public async Task SendsHeadersReadsResponseHeadersAndClosesTheConnection() {
             Task<string> served = this.ServeOnce("HTTP/1.1 200 OK\r\nContent-Type: text/plain\r\nX-Rep: a\r\nx-rep: b\r\nContent-Length: 2\r\n\r\nhi", true);
             Request request = new Request(this.Url);
             request.SetRequestHeader("X-Game", "abc");
@@ -48,19 +48,19 @@ namespace LaunchieTests {
             Assert.Equal("hi", Encoding.ASCII.GetString(body));
 
             request.Dispose();
-            Assert.True(served.Wait(5000), "the connection stays open after Dispose");
-            Assert.StartsWith("GET /file.txt HTTP/1.1\r\n", served.Result);
-            Assert.Contains("\r\nX-Game: abc\r\n", served.Result);
+            Assert.Same(served, await Task.WhenAny(served, Task.Delay(5000)));
+            Assert.StartsWith("GET /file.txt HTTP/1.1\r\n", await served);
+            Assert.Contains("\r\nX-Game: abc\r\n", await served);
         }
 
         [Fact]
-        public void ConnectionClosedBeforeTheHeadersEndThrows() {
-            this.ServeOnce("HTTP/1.1 200 OK\r\nContent-Le", false);
+        public async Task ConnectionClosedBeforeTheHeadersEndThrows() {
+            _ = this.ServeOnce("HTTP/1.1 200 OK\r\nContent-Le", false);
             Request request = new Request(this.Url);
             Task fetch = Task.Run(request.FetchResponse);
 
-            Assert.Same(fetch, Task.WhenAny(fetch, Task.Delay(5000)).Result);
-            Assert.IsType<IOException>(fetch.Exception.InnerException);
+            Assert.Same(fetch, await Task.WhenAny(fetch, Task.Delay(5000)));
+            await Assert.ThrowsAsync<IOException>(() => fetch);
         }
     }
 }
