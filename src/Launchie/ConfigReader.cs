@@ -180,10 +180,11 @@ namespace Launchie
 				} else if (str[index] == '}') {
 					return '}';
 				} else if (str[index] == '\'' || str[index] == '"') {
-					index++;
+					var quote = str[index++];
 					var value = "";
 
-					while (str[index] != '\'' && str[index] != '"') value += "" + str[index++];
+					// A string ends only at the quote that opened it.
+					while (str[index] != quote) value += "" + str[index++];
 
 					index += 1;
 					return value;
@@ -203,6 +204,11 @@ namespace Launchie
 								index++;
 								break;
 							}
+						}
+
+						// A '}' inside an array is an error: nothing here consumes it.
+						if (value is char && (char)value == '}') {
+							throw new Exception("Error while parsing config.json");
 						}
 
 						array.Add(value);

@@ -245,7 +245,7 @@ namespace Launchie {
                         } catch (Exception) {
                         }
                     } else {
-                        DirectoryInfo d = new DirectoryInfo(tempDirectory);
+                        DirectoryInfo d = new DirectoryInfo(this.temp_directory() + tempDirectory);
 
                         if (d.Exists) {
                             DirectoryInfo dc = d;
@@ -494,7 +494,7 @@ namespace Launchie {
                 Launchie.default_connector = ValidateServerCertificate;
             }
 
-            // Registra a função para evitar erros de certificados self-signed.
+            // Registra a função que valida os certificados dos servidores.
             ServicePointManager.ServerCertificateValidationCallback = Launchie.default_connector;
         }
         private bool forceAdmin = false;
@@ -648,7 +648,7 @@ namespace Launchie {
         }
 
         private void CheckAsync(object callback) {
-            if (checkResult.Code == -2 || checkResult.Code == -1) { CheckAsyncForce(callback); }
+            if (checkResult.Code == -2 || checkResult.Code == -1) { CheckAsyncForce(callback); } else if (callback != null) { ((CraftyDelegate)callback)(this.checkResult); }
         }
 
         /// <summary>
@@ -759,7 +759,7 @@ namespace Launchie {
                 } catch (WebException e) {
                     HttpWebResponse response = (HttpWebResponse)e.Response;
 
-                    if (response == null) { throw; }
+                    if (response == null || (int)response.StatusCode != 404) { throw; }
 
                     if ((int)response.StatusCode == 404) {
                         String res = "";
@@ -879,7 +879,7 @@ namespace Launchie {
                 } catch (WebException e) {
                     HttpWebResponse response = (HttpWebResponse)e.Response;
 
-                    if (response == null) { throw; }
+                    if (response == null || (int)response.StatusCode != 404) { throw; }
 
                     if ((int)response.StatusCode == 404) {
                         String res = "";
@@ -1531,6 +1531,11 @@ namespace Launchie {
                         if (!reader.Entry.IsDirectory) {
                             FileInfo destFile = new FileInfo(downloaddir.FullName + directorySeparator + relativePath.Replace(directorySeparator == "/" ? "\\" : "/", directorySeparator != "/" ? "\\" : "/"));
 
+                            // Entradas com ".." não podem escrever fora da pasta do patch.
+                            if (!destFile.FullName.StartsWith(downloaddir.FullName + directorySeparator, StringComparison.Ordinal)) {
+                                throw new IOException("Entrada fora da pasta do patch: " + relativePath);
+                            }
+
                             System.IO.Directory.CreateDirectory(destFile.Directory.FullName);
 
                             reader.WriteEntryToFile(destFile.FullName);
@@ -1543,7 +1548,13 @@ namespace Launchie {
                                 onProgress(m_progress);
                             }
                         } else {
-                            System.IO.Directory.CreateDirectory(downloaddir.FullName + directorySeparator + relativePath.Replace(directorySeparator == "/" ? "\\" : "/", directorySeparator != "/" ? "\\" : "/"));
+                            DirectoryInfo destDirectory = new DirectoryInfo(downloaddir.FullName + directorySeparator + relativePath.Replace(directorySeparator == "/" ? "\\" : "/", directorySeparator != "/" ? "\\" : "/"));
+
+                            if (!(destDirectory.FullName + directorySeparator).StartsWith(downloaddir.FullName + directorySeparator, StringComparison.Ordinal)) {
+                                throw new IOException("Entrada fora da pasta do patch: " + relativePath);
+                            }
+
+                            destDirectory.Create();
                         }
                     }
                 }
@@ -1712,14 +1723,14 @@ namespace Launchie {
         #region SSL stuff
 
         /// <summary>
-        /// Verificador de certificados self-signed.
+        /// Verificador de certificados: aceita apenas os que a plataforma valida sem erros de cadeia ou de nome.
         /// </summary>
         private static bool ValidateServerCertificate(
             object sender,
             X509Certificate certificate,
             X509Chain chain,
             System.Net.Security.SslPolicyErrors sslPolicyErrors) {
-            return true;
+            return sslPolicyErrors == System.Net.Security.SslPolicyErrors.None;
         }
 
         #endregion

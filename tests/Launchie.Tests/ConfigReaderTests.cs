@@ -33,7 +33,7 @@ namespace LaunchieTests {
 
         [Fact]
         public async Task MalformedConfigGivesTheParseError() {
-            foreach (string config in new[] { "{ 'patches' [ ] }", "{ 'patches': [ ], 'size': 10 }" }) {
+            foreach (string config in new[] { "{ 'patches' [ ] }", "{ 'patches': [ ], 'size': 10 }", "{ 'patches': [ '1.0' } }" }) {
                 Task<Exception> parse = Task.Run(() => Record.Exception(() => new ConfigReader(config.Replace('\'', '"'), "http://repo")));
                 Assert.Same(parse, await Task.WhenAny(parse, Task.Delay(5000)));
                 Assert.Equal("Error while parsing config.json", (await parse).Message);

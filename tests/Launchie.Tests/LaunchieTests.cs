@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.IO.Compression;
 using System.Linq;
 using System.Text;
 using Launchie;
@@ -39,7 +40,13 @@ namespace LaunchieTests {
             Assert.Equal(0, this.Open("test_check", "1.1").Check());
 
             CraftyResult result = null;
-            this.Open("test_check").Check(r => result = r);
+            Updater again = this.Open("test_check");
+            again.Check(r => result = r);
+            Assert.Equal(CraftyResult.CHECK_PATCH_EXISTS, result.Code);
+
+            // A second check hands the callback the result it already has.
+            result = null;
+            again.Check(r => result = r);
             Assert.Equal(CraftyResult.CHECK_PATCH_EXISTS, result.Code);
         }
 
@@ -120,6 +127,21 @@ namespace LaunchieTests {
         }
 
         [Fact]
+        public void ExtractRefusesEntriesOutsideThePatchFolder() {
+            MemoryStream memory = new MemoryStream();
+            using (ZipArchive zip = new ZipArchive(memory, ZipArchiveMode.Create, true)) { zip.CreateEntry("../outside.txt"); }
+            this.server.Files["/1.0_1.1/patch.zip"] = memory.ToArray();
+            Updater launchie = this.Open("test_outside");
+            launchie.Check();
+            launchie.Download();
+
+            CraftyResult result = null;
+            launchie.Extract(r => result = r, null);
+            Assert.Equal(-1, result.Code);
+            Assert.False(File.Exists("/var/tmp/Crafty/test_outside/__patch/outside.txt"));
+        }
+
+        [Fact]
         public void HttpHeadersReachTheServerUntilRemoved() {
             Updater launchie = this.Open("test_headers");
             Func<string> lastHeader = () => this.server.Requests.Last(r => r.Key == "GET /versions.txt").Value["X-Game"];
@@ -139,7 +161,7 @@ namespace LaunchieTests {
         }
 
         [Fact]
-        public void UnreachableRepositoryIsReportedAndLogged() {
+        public void RepositoryErrorsAreReportedAndLogged() {
             string temp = TestServer.CleanTemp("test_error");
             Updater launchie = new Updater("http://127.0.0.1:" + TestServer.FreePort(), "1.0", "test_error");
             launchie.setBackupConnectorTest(this.server.Url + "/");
@@ -149,6 +171,20 @@ namespace LaunchieTests {
             Assert.Equal(-1, launchie.Check());
             Assert.IsType<System.Net.WebException>(Assert.Single(errors));
             Assert.Contains(errors[0].GetType().Name, File.ReadAllText(temp + "crafty_error.txt"));
+
+            // An HTTP error other than 404 on versions.txt is an error too, not "up to date".
+            this.server.Files["/versions.txt"] = null;
+            Updater failing = this.Open("test_error");
+            Assert.Equal(-1, failing.Check());
+            CraftyResult result = null;
+            failing.Check(r => result = r);
+            Assert.Equal(CraftyResult.ERROR, result.Code);
+            Assert.IsType<System.Net.WebException>(result.Exception);
+
+            // Every certificate the platform finds fault with is refused, in any request of the process.
+#pragma warning disable SYSLIB0014 // WebRequest, which the library uses, still reads it.
+            Assert.False(System.Net.ServicePointManager.ServerCertificateValidationCallback(null, null, null, System.Net.Security.SslPolicyErrors.RemoteCertificateChainErrors));
+#pragma warning restore SYSLIB0014
         }
 
         [Fact]
@@ -176,7 +212,7 @@ namespace LaunchieTests {
 
         [Fact]
         public void RequestConnectorGivesTheSameResults() {
-            // WebRequest sends "Connection: Keep-Alive"; Valleto's Request sends only Host and the added headers.
+            // WebRequest sends "Connection: Keep-Alive"; Valleto's Request asks for "Connection: close", as it reads each body to the end of the stream.
             foreach (bool viaRequest in new[] { false, true }) {
                 int before = this.server.Requests.Count;
                 Updater launchie = this.Open("test_request", "1.0", viaRequest ? "unsupported://127.0.0.1/" : this.server.Url + "/");
@@ -184,7 +220,7 @@ namespace LaunchieTests {
                 Assert.Equal("1.1", launchie.getAvailableVersion());
                 Assert.Equal("Novidades da 1.1", launchie.DownloadReleaseNotes());
                 Assert.Equal(this.patch.Length / 1024d, launchie.DownloadSize());
-                Assert.All(this.server.Requests.Skip(before), r => Assert.Equal(viaRequest, r.Value["Connection"] == null));
+                Assert.All(this.server.Requests.Skip(before), r => Assert.Equal(viaRequest, r.Value["Connection"] == "close"));
             }
         }
     }

@@ -36,7 +36,7 @@ namespace LaunchieTests {
 
         [Fact]
         public async Task SendsHeadersReadsResponseHeadersAndClosesTheConnection() {
-            Task<string> served = this.ServeOnce("HTTP/1.1 200 OK\r\nContent-Type: text/plain\r\nX-Rep: a\r\nx-rep: b\r\nContent-Length: 2\r\n\r\nhi", true);
+            Task<string> served = this.ServeOnce("HTTP/1.1 200 OK\r\nContent-Type:text/plain\r\nX-Rep: a\r\nx-rep: b\r\nContent-Length: 2\r\n\r\nhi", true);
             Request request = new Request(this.Url);
             request.SetRequestHeader("X-Game", "abc");
             request.FetchResponse();

@@ -10,8 +10,8 @@ using System.Threading.Tasks;
 
 namespace LaunchieTests {
     /// <summary>
-    /// An update repository on 127.0.0.1: serves Files by path (404 otherwise, "/" always answers,
-    /// for setBackupConnectorTest), closes the connection after each response and records the
+    /// An update repository on 127.0.0.1: serves Files by path (500 for a null entry, 404 otherwise,
+    /// "/" always answers, for setBackupConnectorTest), closes the connection after each response and records the
     /// requests as "METHOD path" with their headers.
     /// </summary>
     sealed class TestServer : IDisposable {
@@ -50,8 +50,9 @@ namespace LaunchieTests {
                 HttpListenerResponse response = context.Response;
                 response.KeepAlive = false;
                 byte[] body;
-                if (!this.Files.TryGetValue(request.Url.AbsolutePath, out body)) {
-                    response.StatusCode = 404;
+                bool known = this.Files.TryGetValue(request.Url.AbsolutePath, out body);
+                if (body == null) {
+                    response.StatusCode = known ? 500 : 404;
                     body = new byte[0];
                 }
                 response.ContentLength64 = body.Length;

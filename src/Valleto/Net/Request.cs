@@ -69,6 +69,8 @@ namespace Valleto.Net
             var http_request = new StreamWriter(_stream, Encoding.ASCII);
             http_request.Write(_method + " " + _uri.PathAndQuery + " HTTP/1.1\r\n");
             http_request.Write("Host: " + _uri.Host + "\r\n");
+            // The body is read until the server closes the connection, so it must not be kept alive.
+            http_request.Write("Connection: close\r\n");
 
             if (_request_headers != null) {
                 foreach (var pair in _request_headers) {
@@ -106,7 +108,8 @@ namespace Valleto.Net
             // collide with it.
             _response_headers.Add("{HTTP_STATUS", response_headers[0]);
             for (var i = 1; i < response_headers.Length; i++) {
-                var pair = response_headers[i].Split(new string[] { ": " }, 2, StringSplitOptions.None);
+                var pair = response_headers[i].Split(new char[] { ':' }, 2);
+                pair[1] = pair[1].Trim();
 
                 // Header names are upper-cased for case-insensitive lookup. Repeated headers are
                 // collected into a List<object> in arrival order.
@@ -192,7 +195,8 @@ namespace Valleto.Net
         public void Dispose()
         {
             // The stream owns the socket, so closing it also ends the connection.
-            _stream.Close();
+            if (_stream != null)
+                _stream.Close();
             _stream = null;
             _request_headers = _response_headers = null;
         }
