@@ -24,8 +24,11 @@ public static class Program {
 
         Console.WriteLine("Release notes: " + launchie.DownloadReleaseNotes());
         Console.WriteLine("Size: " + launchie.DownloadSize() + " KB");
-        launchie.Download(r => Console.WriteLine("Download: " + r.Code), r => Console.WriteLine("Download progress: " + launchie.getProgress().ToString("0.#") + "%"));
-        launchie.Extract(r => Console.WriteLine("Extract: " + r.Code), r => Console.WriteLine("Extract progress: " + launchie.getProgress().ToString("0.#") + "%"));
+        int code = 0;
+        launchie.Download(r => Console.WriteLine("Download: " + (code = r.Code)), r => Console.WriteLine("Download progress: " + launchie.getProgress().ToString("0.#") + "%"));
+        if (code != 1) { return 1; }
+        launchie.Extract(r => Console.WriteLine("Extract: " + (code = r.Code)), r => Console.WriteLine("Extract progress: " + launchie.getProgress().ToString("0.#") + "%"));
+        if (code != 1) { return 1; }
 
         launchie.setOnDone(() => Console.WriteLine("Finish: the updater installs the patch once this program exits"));
         launchie.Finish();
