@@ -1527,14 +1527,15 @@ namespace Launchie {
                 using (ZipReader reader = ZipReader.Open(zip)) {
                     while (reader.MoveToNextEntry()) {
                         String relativePath = reader.Entry.Key;
+                        String destPath = Path.GetFullPath(downloaddir.FullName + directorySeparator + relativePath.Replace(directorySeparator == "/" ? "\\" : "/", directorySeparator != "/" ? "\\" : "/"));
+
+                        // Nenhuma entrada (com "..", por exemplo) pode escrever fora da pasta do patch.
+                        if (!(destPath + directorySeparator).StartsWith(downloaddir.FullName + directorySeparator, StringComparison.Ordinal)) {
+                            throw new IOException("Entrada fora da pasta do patch: " + relativePath);
+                        }
 
                         if (!reader.Entry.IsDirectory) {
-                            FileInfo destFile = new FileInfo(downloaddir.FullName + directorySeparator + relativePath.Replace(directorySeparator == "/" ? "\\" : "/", directorySeparator != "/" ? "\\" : "/"));
-
-                            // Entradas com ".." não podem escrever fora da pasta do patch.
-                            if (!destFile.FullName.StartsWith(downloaddir.FullName + directorySeparator, StringComparison.Ordinal)) {
-                                throw new IOException("Entrada fora da pasta do patch: " + relativePath);
-                            }
+                            FileInfo destFile = new FileInfo(destPath);
 
                             System.IO.Directory.CreateDirectory(destFile.Directory.FullName);
 
@@ -1548,13 +1549,7 @@ namespace Launchie {
                                 onProgress(m_progress);
                             }
                         } else {
-                            DirectoryInfo destDirectory = new DirectoryInfo(downloaddir.FullName + directorySeparator + relativePath.Replace(directorySeparator == "/" ? "\\" : "/", directorySeparator != "/" ? "\\" : "/"));
-
-                            if (!(destDirectory.FullName + directorySeparator).StartsWith(downloaddir.FullName + directorySeparator, StringComparison.Ordinal)) {
-                                throw new IOException("Entrada fora da pasta do patch: " + relativePath);
-                            }
-
-                            destDirectory.Create();
+                            System.IO.Directory.CreateDirectory(destPath);
                         }
                     }
                 }

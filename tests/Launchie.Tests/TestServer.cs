@@ -11,8 +11,8 @@ using System.Threading.Tasks;
 namespace LaunchieTests {
     /// <summary>
     /// An update repository on 127.0.0.1: serves Files by path (500 for a null entry, 404 otherwise,
-    /// "/" always answers, for setBackupConnectorTest), closes the connection after each response and records the
-    /// requests as "METHOD path" with their headers.
+    /// "/" always answers, for setBackupConnectorTest), closes the connection after each response
+    /// and records the requests as "METHOD path" with their headers.
     /// </summary>
     sealed class TestServer : IDisposable {
         private readonly HttpListener listener = new HttpListener();
