@@ -426,18 +426,9 @@ namespace Launchie {
             // Determina o diretório para posterior inserção do arquivo
             Directory.CreateDirectory(new FileInfo(debug_file).DirectoryName);
 
-            String output_log = debug_file;
+            String content = "[" + DateTime.Now + "] " + e.ToString() + "\n\n";
 
-            Object[] objArray = new Object[5];
-            objArray[0] = "[";
-            objArray[1] = DateTime.Now;
-            objArray[2] = "] ";
-            objArray[3] = e.ToString();
-            objArray[4] = "\n\n";
-
-            String content = string.Concat(objArray);
-
-            File.AppendAllText(output_log, content);
+            File.AppendAllText(debug_file, content);
 
             if (this.handler_onError != null) {
                 this.handler_onError(e);
