@@ -712,7 +712,7 @@ namespace Launchie {
                         String[] connector_headers = this.headers.AllKeys;
 
                         foreach (String header in connector_headers) {
-                            connector.SetRequestHeader(header, ((String)this.headers[header]).ToString());
+                            connector.SetRequestHeader(header, this.headers[header]);
                         }
 
                         connector.Timeout = this.m_timeout;
@@ -750,9 +750,9 @@ namespace Launchie {
                 } catch (WebException e) {
                     HttpWebResponse response = (HttpWebResponse)e.Response;
 
-                    if (response == null || (int)response.StatusCode != 404) { throw; }
+                    if (response == null || response.StatusCode != HttpStatusCode.NotFound) { throw; }
 
-                    if ((int)response.StatusCode == 404) {
+                    if (response.StatusCode == HttpStatusCode.NotFound) {
                         String res = "";
 
                         backup_connector();
@@ -762,7 +762,7 @@ namespace Launchie {
                             String[] connector_headers = this.headers.AllKeys;
 
                             foreach (String header in connector_headers) {
-                                connector.SetRequestHeader(header, ((String)this.headers[header]).ToString());
+                                connector.SetRequestHeader(header, this.headers[header]);
                             }
 
                             connector.Timeout = this.m_timeout;
@@ -830,7 +830,7 @@ namespace Launchie {
                         String[] connector_headers = this.headers.AllKeys;
 
                         foreach (String header in connector_headers) {
-                            connector.SetRequestHeader(header, ((String)this.headers[header]).ToString());
+                            connector.SetRequestHeader(header, this.headers[header]);
                         }
 
                         connector.Timeout = this.m_timeout;
@@ -870,9 +870,9 @@ namespace Launchie {
                 } catch (WebException e) {
                     HttpWebResponse response = (HttpWebResponse)e.Response;
 
-                    if (response == null || (int)response.StatusCode != 404) { throw; }
+                    if (response == null || response.StatusCode != HttpStatusCode.NotFound) { throw; }
 
-                    if ((int)response.StatusCode == 404) {
+                    if (response.StatusCode == HttpStatusCode.NotFound) {
                         String res = "";
 
                         backup_connector();
@@ -882,7 +882,7 @@ namespace Launchie {
                             String[] connector_headers = this.headers.AllKeys;
 
                             foreach (String header in connector_headers) {
-                                connector.SetRequestHeader(header, ((String)this.headers[header]).ToString());
+                                connector.SetRequestHeader(header, this.headers[header]);
                             }
 
                             connector.Timeout = this.m_timeout;
@@ -971,7 +971,7 @@ namespace Launchie {
                     String[] connector_headers = this.headers.AllKeys;
 
                     foreach (String header in connector_headers) {
-                        connector.SetRequestHeader(header, ((String)this.headers[header]).ToString());
+                        connector.SetRequestHeader(header, this.headers[header]);
                     }
 
                     connector.Timeout = this.m_timeout;
@@ -1105,7 +1105,7 @@ namespace Launchie {
                     String[] connector_headers = this.headers.AllKeys;
 
                     foreach (String header in connector_headers) {
-                        connector_2.SetRequestHeader(header, ((String)this.headers[header]).ToString());
+                        connector_2.SetRequestHeader(header, this.headers[header]);
                     }
 
                     connector_2.Timeout = m_timeout;
@@ -1156,7 +1156,7 @@ namespace Launchie {
                         // Calcula o progresso com o que está em memória + o que foi baixado.
                         if (size > 0) {
                             bytes += blockSize;
-                            m_progress = Convert.ToDouble((bytes * 100));
+                            m_progress = Convert.ToDouble(bytes * 100);
                             m_progress = m_progress / (size * 1024);
                             if (handler_onProgress != null) {
                                 handler_onProgress(m_progress);
@@ -1214,7 +1214,7 @@ namespace Launchie {
                     String[] connector_headers = this.headers.AllKeys;
 
                     foreach (String header in connector_headers) {
-                        connector_2.SetRequestHeader(header, ((String)this.headers[header]).ToString());
+                        connector_2.SetRequestHeader(header, this.headers[header]);
                     }
 
                     connector_2.Timeout = m_timeout;
@@ -1259,14 +1259,14 @@ namespace Launchie {
 
                     Byte[] downloadBuffer = new Byte[0x4000];
 
-                    while (((blockSize = connector.Read(downloadBuffer, 0, downloadBuffer.Length)) > 0)) {
+                    while ((blockSize = connector.Read(downloadBuffer, 0, downloadBuffer.Length)) > 0) {
                         // Faz o download e salva no HD ao mesmo tempo.
                         local.Write(downloadBuffer, 0, blockSize);
 
                         // Calcula o progresso com o que está em memória + o que foi baixado.
                         if (size > 0) {
                             bytes += blockSize;
-                            m_progress = Convert.ToDouble((bytes * 100));
+                            m_progress = Convert.ToDouble(bytes * 100);
                             m_progress = m_progress / (size * 1024);
 
                             if (onProgress != null) {
@@ -1345,7 +1345,7 @@ namespace Launchie {
                     String[] connector_headers = this.headers.AllKeys;
 
                     foreach (String header in connector_headers) {
-                        connector.SetRequestHeader(header, ((String)this.headers[header]).ToString());
+                        connector.SetRequestHeader(header, this.headers[header]);
                     }
 
                     connector.Timeout = m_timeout;
