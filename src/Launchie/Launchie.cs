@@ -639,7 +639,7 @@ namespace Launchie {
         }
 
         private void CheckAsync(object callback) {
-            if (checkResult.Code == -2 || checkResult.Code == -1) { CheckAsyncForce(callback); } else if (callback != null) { ((CraftyDelegate)callback)(this.checkResult); }
+            if (checkResult.Code == CraftyResult.UNKNOWN || checkResult.Code == CraftyResult.ERROR) { CheckAsyncForce(callback); } else if (callback != null) { ((CraftyDelegate)callback)(this.checkResult); }
         }
 
         /// <summary>
@@ -854,7 +854,7 @@ namespace Launchie {
                         }
                     }
 
-                    checkResult.Code = 0;
+                    checkResult.Code = CraftyResult.CHECK_NO_PATCH;
 
                     string[] linhas = data.Split(new char[] { '\n', '\r' });
 
@@ -863,7 +863,7 @@ namespace Launchie {
 
                         if (l.Length > 0 && (elementos = l.Split(new char[] { ' ', '\t' })).Length == 2 && elementos[0] == m_current_version) {
                             this.available = elementos[1];
-                            this.checkResult.Code = 1;
+                            this.checkResult.Code = CraftyResult.CHECK_PATCH_EXISTS;
                             this.is_config_based_update = false;
                         }
                     }
@@ -910,14 +910,14 @@ namespace Launchie {
                         string[] availableVersion = config_reader.from(m_current_version);
 
                         if (availableVersion != null) {
-                            checkResult.Code = 1;
+                            checkResult.Code = CraftyResult.CHECK_PATCH_EXISTS;
                             this.available = availableVersion[2];
 
                             if (availableVersion[1] == null) {
                                 this.is_config_based_update = true;
                                 this.config_url = availableVersion[0];
                             }
-                        } else { checkResult.Code = 0; }
+                        } else { checkResult.Code = CraftyResult.CHECK_NO_PATCH; }
                     }
                 }
 
@@ -925,7 +925,7 @@ namespace Launchie {
             } catch (ThreadAbortException) {
             } catch (Exception e) {
                 this.debug(e);
-                this.checkResult.Code = -1;
+                this.checkResult.Code = CraftyResult.ERROR;
                 this.checkResult.Exception = e;
 
                 if (cb != null) { cb(this.checkResult); }
@@ -1270,7 +1270,7 @@ namespace Launchie {
                             m_progress = m_progress / (size * 1024);
 
                             if (onProgress != null) {
-                                onProgress(new CraftyResult(1));
+                                onProgress(new CraftyResult(CraftyResult.OK));
                             }
                         }
                     }
@@ -1282,7 +1282,7 @@ namespace Launchie {
                 if (size > 0) {
                     m_progress = 100;
                     if (onProgress != null) {
-                        onProgress(new CraftyResult(1));
+                        onProgress(new CraftyResult(CraftyResult.OK));
                     }
                 }
 
@@ -1290,14 +1290,14 @@ namespace Launchie {
                 m_progress = 0;
 
                 if (onDone != null) {
-                    onDone(new CraftyResult(1));
+                    onDone(new CraftyResult(CraftyResult.OK));
                 }
             } catch (ThreadAbortException) {
             } catch (Exception e) {
                 this.debug(e);
 
                 if (onDone != null) {
-                    onDone(new CraftyResult(-1));
+                    onDone(new CraftyResult(CraftyResult.ERROR));
                 }
             }
         }
@@ -1470,17 +1470,17 @@ namespace Launchie {
             extracted = true;
 
             try {
-                this.ExtractPatch(onProgress == null ? null : new OnProgress(progress => onProgress(new CraftyResult(1))));
+                this.ExtractPatch(onProgress == null ? null : new OnProgress(progress => onProgress(new CraftyResult(CraftyResult.OK))));
 
                 if (onDone != null) {
-                    onDone(new CraftyResult(1));
+                    onDone(new CraftyResult(CraftyResult.OK));
                 }
             } catch (ThreadAbortException) {
             } catch (Exception e) {
                 this.debug(e);
 
                 if (onDone != null) {
-                    onDone(new CraftyResult(-1));
+                    onDone(new CraftyResult(CraftyResult.ERROR));
                 }
             }
         }
