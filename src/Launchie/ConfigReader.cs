@@ -35,8 +35,7 @@ namespace Launchie
 		/// </summary>
 		public string[] from(string version)
 		{
-			var patch_list = new ArrayList();
-			patch_list = (ArrayList)_data["patches"];
+			var patch_list = (ArrayList)_data["patches"];
 
 			object target = version;
 
@@ -167,7 +166,7 @@ namespace Launchie
 							}
 						}
 
-						for (; Array.IndexOf(" \t\r\n".ToCharArray(), str[index]) != -1; ) index++;
+						while (Array.IndexOf(" \t\r\n".ToCharArray(), str[index]) != -1) index++;
 
 						if (str[index] == ':')
 							index++;
@@ -184,7 +183,7 @@ namespace Launchie
 					var value = "";
 
 					// A string ends only at the quote that opened it.
-					while (str[index] != quote) value += "" + str[index++];
+					while (str[index] != quote) value += str[index++];
 
 					index += 1;
 					return value;

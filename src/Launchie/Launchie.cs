@@ -248,10 +248,8 @@ namespace Launchie {
                         DirectoryInfo d = new DirectoryInfo(this.temp_directory() + tempDirectory);
 
                         if (d.Exists) {
-                            DirectoryInfo dc = d;
-
-                            dc.Delete(true);
-                            while (d.Exists) { dc.Refresh(); }
+                            d.Delete(true);
+                            while (d.Exists) { d.Refresh(); }
                         }
 
                         File.Delete("updater.jar");
@@ -277,18 +275,14 @@ namespace Launchie {
         /// </summary>
         /// <returns>Comando para versão 7 do java</returns>
         private string correct_posix_java_command() {
-            string posix_command = "";
-
             // Vamos confiar apenas no caminho do java check
             FileInfo file_info = new FileInfo("/usr/bin/java");
 
             if (!file_info.Exists) {
-                return posix_command;
+                return "";
             }
 
-            posix_command = file_info.FullName;
-
-            return posix_command;
+            return file_info.FullName;
         }
 
         /// <summary>
@@ -1495,11 +1489,8 @@ namespace Launchie {
 
             DirectoryInfo tempdirectory = new DirectoryInfo(this.temp_directory() + tempDirectory);
 
-            DirectoryInfo[] tempdirectories = tempdirectory.GetDirectories();
-
             DirectoryInfo downloaddir = null;
-            DirectoryInfo[] dirs = tempdirectories;
-            foreach (DirectoryInfo dir in dirs) {
+            foreach (DirectoryInfo dir in tempdirectory.GetDirectories()) {
                 if (new FileInfo(dir.FullName + directorySeparator + "patch.zip").Exists && dir.GetFiles("*", SearchOption.AllDirectories).LongLength == 1) {
                     downloaddir = dir;
                     break;
