@@ -747,7 +747,7 @@ namespace Launchie {
                     if (response == null || response.StatusCode != HttpStatusCode.NotFound) { throw; }
 
                     if (response.StatusCode == HttpStatusCode.NotFound) {
-                        String res = "";
+                        String config = "";
 
                         backup_connector();
 
@@ -763,7 +763,7 @@ namespace Launchie {
                             connector.FetchResponse();
 
                             using (StreamReader reader = new StreamReader(connector.GetResponseStream())) {
-                                res = reader.ReadToEnd();
+                                config = reader.ReadToEnd();
                                 reader.Close();
                             }
 
@@ -775,12 +775,12 @@ namespace Launchie {
                             create.Timeout = this.m_timeout;
 
                             using (StreamReader reader = new StreamReader(create.GetResponse().GetResponseStream())) {
-                                res = reader.ReadToEnd();
+                                config = reader.ReadToEnd();
                                 reader.Close();
                             }
                         }
 
-                        ConfigReader config_reader = new ConfigReader(res, url);
+                        ConfigReader config_reader = new ConfigReader(config, url);
                         string[] availableVersion = config_reader.from(m_current_version);
 
                         if (availableVersion != null) {
@@ -867,7 +867,7 @@ namespace Launchie {
                     if (response == null || response.StatusCode != HttpStatusCode.NotFound) { throw; }
 
                     if (response.StatusCode == HttpStatusCode.NotFound) {
-                        String res = "";
+                        String config = "";
 
                         backup_connector();
 
@@ -883,7 +883,7 @@ namespace Launchie {
                             connector.FetchResponse();
 
                             using (StreamReader reader = new StreamReader(connector.GetResponseStream())) {
-                                res = reader.ReadToEnd();
+                                config = reader.ReadToEnd();
                                 reader.Close();
                             }
 
@@ -895,12 +895,12 @@ namespace Launchie {
                             create.Timeout = this.m_timeout;
 
                             using (StreamReader reader = new StreamReader(create.GetResponse().GetResponseStream())) {
-                                res = reader.ReadToEnd();
+                                config = reader.ReadToEnd();
                                 reader.Close();
                             }
                         }
 
-                        ConfigReader config_reader = new ConfigReader(res, url);
+                        ConfigReader config_reader = new ConfigReader(config, url);
                         string[] availableVersion = config_reader.from(m_current_version);
 
                         if (availableVersion != null) {
@@ -1094,17 +1094,17 @@ namespace Launchie {
                 this.backup_connector();
 
                 if (connector_state == 1) {
-                    Request connector_2 = new Request(packageLocation);
+                    Request request = new Request(packageLocation);
 
                     String[] connector_headers = this.headers.AllKeys;
 
                     foreach (String header in connector_headers) {
-                        connector_2.SetRequestHeader(header, this.headers[header]);
+                        request.SetRequestHeader(header, this.headers[header]);
                     }
 
-                    connector_2.Timeout = m_timeout;
-                    connector_2.FetchResponse();
-                    connector = connector_2.GetResponseStream();
+                    request.Timeout = m_timeout;
+                    request.FetchResponse();
+                    connector = request.GetResponseStream();
                 } else {
                     var create = WebRequest.Create(new Uri(packageLocation));
 
@@ -1203,17 +1203,17 @@ namespace Launchie {
                 this.backup_connector();
 
                 if (connector_state == 1) {
-                    Request connector_2 = new Request(packageLocation);
+                    Request request = new Request(packageLocation);
 
                     String[] connector_headers = this.headers.AllKeys;
 
                     foreach (String header in connector_headers) {
-                        connector_2.SetRequestHeader(header, this.headers[header]);
+                        request.SetRequestHeader(header, this.headers[header]);
                     }
 
-                    connector_2.Timeout = m_timeout;
-                    connector_2.FetchResponse();
-                    connector = connector_2.GetResponseStream();
+                    request.Timeout = m_timeout;
+                    request.FetchResponse();
+                    connector = request.GetResponseStream();
                 } else {
                     var create = WebRequest.Create(new Uri(packageLocation));
 
@@ -1632,12 +1632,12 @@ namespace Launchie {
                         Process.Start(start);
                     }
                 } else {
-                    List<object> lal = new List<object>(args);
-                    lal.Add(Environment.CurrentDirectory);
-                    lal.Add(game_name);
+                    List<object> win_args = new List<object>(args);
+                    win_args.Add(Environment.CurrentDirectory);
+                    win_args.Add(game_name);
 
                     string winargument = String.Format("{0} \"{1}\" {2} {3} {4} \"{5}\" \"{6}\"",
-                        lal.ToArray());
+                        win_args.ToArray());
 
                     string winexecutable = this.temp_directory();
                     String winexecutableFull = winexecutable + "updater.exe";
