@@ -1519,7 +1519,7 @@ namespace Launchie {
                         if (!reader.Entry.IsDirectory) {
                             FileInfo destFile = new FileInfo(destPath);
 
-                            System.IO.Directory.CreateDirectory(destFile.Directory.FullName);
+                            Directory.CreateDirectory(destFile.Directory.FullName);
 
                             reader.WriteEntryToFile(destFile.FullName);
 
@@ -1531,7 +1531,7 @@ namespace Launchie {
                                 onProgress(m_progress);
                             }
                         } else {
-                            System.IO.Directory.CreateDirectory(destPath);
+                            Directory.CreateDirectory(destPath);
                         }
                     }
                 }
@@ -1571,12 +1571,12 @@ namespace Launchie {
         private void FinishAsync() {
             try {
                 object[] args = new object[] {
-                       "CraftY",
-                        ownLocation,
-                               Process.GetCurrentProcess().Id,
-                               1,
-                               this.forceAdmin ? 1 : 0,
-                            };
+                    "CraftY",
+                    ownLocation,
+                    Process.GetCurrentProcess().Id,
+                    1,
+                    this.forceAdmin ? 1 : 0,
+                };
 
                 if (IsUnix()) {
                     if (IsMac()) {
