@@ -744,9 +744,7 @@ namespace Launchie {
                 } catch (WebException e) {
                     HttpWebResponse response = (HttpWebResponse)e.Response;
 
-                    if (response == null || response.StatusCode != HttpStatusCode.NotFound) { throw; }
-
-                    if (response.StatusCode == HttpStatusCode.NotFound) {
+                    if (response != null && response.StatusCode == HttpStatusCode.NotFound) {
                         String config = "";
 
                         backup_connector();
@@ -792,7 +790,7 @@ namespace Launchie {
                                 this.config_url = availableVersion[0];
                             }
                         }
-                    }
+                    } else { throw; }
                 }
 
                 if (this.handler_onDone != null) {
@@ -864,9 +862,7 @@ namespace Launchie {
                 } catch (WebException e) {
                     HttpWebResponse response = (HttpWebResponse)e.Response;
 
-                    if (response == null || response.StatusCode != HttpStatusCode.NotFound) { throw; }
-
-                    if (response.StatusCode == HttpStatusCode.NotFound) {
+                    if (response != null && response.StatusCode == HttpStatusCode.NotFound) {
                         String config = "";
 
                         backup_connector();
@@ -912,7 +908,7 @@ namespace Launchie {
                                 this.config_url = availableVersion[0];
                             }
                         } else { checkResult.Code = CraftyResult.CHECK_NO_PATCH; }
-                    }
+                    } else { throw; }
                 }
 
                 if (cb != null) { cb(this.checkResult); }
